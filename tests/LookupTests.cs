@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Ixvevo.Bridge.Server.Services.HttpHelper.HttpEmbargoHelper;
+using Ixvevo.Bridge.Server.Services.HttpHelper.HttpWrapperUnmanaged;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Hosting;
 using Xunit;
@@ -67,6 +68,16 @@ namespace Ixvevo.Bridge.Server.Services.HttpHelper.Tests
             listener.Stop();
             HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + port);
             Assert.Equal("", await GeoMapping.LookupCountry());
+        }
+
+        [Theory]
+        [InlineData("fr", true)]
+        [InlineData("de", false)]
+        [InlineData("ir", false)]
+        public void CheckMetricsEmbargo_FollowsBothCountryRules(string countryCode, bool expected)
+        {
+            File.WriteAllText(standIn.Countries, "127.0.0.1," + countryCode + "\n");
+            Assert.Equal(expected, HttpWrapper.Instance.CheckMetricsEmbargo());
         }
     }
 }
