@@ -59,15 +59,36 @@ namespace Ixvevo.Bridge.Server.Services.HttpHelper.Tests
         }
 
         [Fact]
-        public async Task LookupCountry_IsEmptyWhenServicesCannotBeReached()
+        public async Task LookupCountry_ThrowsWhenServicesCannotBeReached()
         {
             File.WriteAllText(standIn.Countries, "127.0.0.1,fr\n");
+            PointProxyAtClosedPort();
+            await Assert.ThrowsAsync<HttpRequestException>(() => GeoMapping.LookupCountry());
+        }
+
+        [Fact]
+        public async Task LookupCountry_ThrowsWhenGeoServiceAnswersAnError()
+        {
+            File.Delete(standIn.Countries);
+            Exception error = await Assert.ThrowsAsync<Exception>(() => GeoMapping.LookupCountry());
+            Assert.Contains("InternalServerError", error.Message);
+        }
+
+        [Fact]
+        public void CheckMetricsEmbargo_IsFalseWhenServicesCannotBeReached()
+        {
+            File.WriteAllText(standIn.Countries, "127.0.0.1,fr\n");
+            PointProxyAtClosedPort();
+            Assert.False(HttpWrapper.Instance.CheckMetricsEmbargo());
+        }
+
+        private static void PointProxyAtClosedPort()
+        {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + port);
-            Assert.Equal("", await GeoMapping.LookupCountry());
         }
 
         [Theory]

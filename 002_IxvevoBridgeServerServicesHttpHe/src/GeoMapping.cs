@@ -17,7 +17,15 @@ namespace Ixvevo.Bridge.Server.Services.HttpHelper.HttpEmbargoHelper
         public bool CanRunMetrics()
         {
 
-            string country = LookupCountry().GetAwaiter().GetResult();
+            string country;
+            try
+            {
+                country = LookupCountry().GetAwaiter().GetResult();
+            }
+            catch (Exception)
+            {
+                return false;
+            }
 
             if (!IsMetricCollectionAllowed(country))
             {
@@ -138,9 +146,9 @@ namespace Ixvevo.Bridge.Server.Services.HttpHelper.HttpEmbargoHelper
 
                     string externalIPHash = GetExternalIPHash(externalIP);
                     await UpdateGeoSvcEndpoint();
-                    HttpClient http = new HttpClient();
+                    using HttpClient http = new HttpClient();
 
-                    HttpResponseMessage httpResponse = await http.GetAsync(endPointGeoLocation + externalIP + "/" + externalIPHash);
+                    using HttpResponseMessage httpResponse = await http.GetAsync(endPointGeoLocation + externalIP + "/" + externalIPHash);
 
                     if (httpResponse.StatusCode == System.Net.HttpStatusCode.OK)
                     {
@@ -155,9 +163,14 @@ namespace Ixvevo.Bridge.Server.Services.HttpHelper.HttpEmbargoHelper
                             }
                         }
                     }
+                    else
+                    {
+                        throw new Exception("server return status code : " + httpResponse.StatusCode.ToString());
+                    }
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
 
                 return string.Empty;
@@ -190,12 +203,12 @@ namespace Ixvevo.Bridge.Server.Services.HttpHelper.HttpEmbargoHelper
                     var header = new System.Collections.ObjectModel.ReadOnlyDictionary<string, string>(headerDictionary);
                 }
 
-                HttpClient http = new HttpClient();
+                using HttpClient http = new HttpClient();
                 foreach (KeyValuePair<string, string> keyValuePair in headerDictionary)
                 {
                     http.DefaultRequestHeaders.Add(keyValuePair.Key, keyValuePair.Value);
                 }
-                HttpResponseMessage httpResponse = await http.GetAsync(endPointExternalIP);
+                using HttpResponseMessage httpResponse = await http.GetAsync(endPointExternalIP);
                 if (httpResponse.StatusCode == System.Net.HttpStatusCode.OK)
                 {
                     string strResult = await httpResponse.Content.ReadAsStringAsync();
