@@ -41,9 +41,8 @@ namespace Ixvevo.Bridge.Server.Services.HttpHelper.HttpEmbargoHelper
 
         public static async Task<string> LookupCountry()
         {
-            string country = string.Empty;
             GeoMappingHelper geoMappingHelper = new GeoMappingHelper();
-            country = await geoMappingHelper.GetCountryBasedOnExternalIP();
+            string country = await geoMappingHelper.GetCountryBasedOnExternalIP();
 
             if (!string.IsNullOrWhiteSpace(country))
             {
@@ -112,11 +111,9 @@ namespace Ixvevo.Bridge.Server.Services.HttpHelper.HttpEmbargoHelper
 
                 try
                 {
-                    dynamic value1 = JsonConvert.DeserializeObject<object>(await http.GetStringAsync(getEndPointUrlForGeoLocation));
-                    var value2 =  value1.GeoLocation;
-                    var jobUrl = value2.url;
+                    dynamic jumpstation = JsonConvert.DeserializeObject<object>(await http.GetStringAsync(getEndPointUrlForGeoLocation));
 
-                    endPointGeoLocation = (string)jobUrl;
+                    endPointGeoLocation = (string)jumpstation.GeoLocation.url;
                 }
                 catch (Exception)
                 {
@@ -198,11 +195,6 @@ namespace Ixvevo.Bridge.Server.Services.HttpHelper.HttpEmbargoHelper
 
             private async Task<string> GetExternalIP(IDictionary<string, string> headerDictionary, string endPointExternalIP)
             {
-                if (headerDictionary != null)
-                {
-                    var header = new System.Collections.ObjectModel.ReadOnlyDictionary<string, string>(headerDictionary);
-                }
-
                 using HttpClient http = new HttpClient();
                 foreach (KeyValuePair<string, string> keyValuePair in headerDictionary)
                 {
